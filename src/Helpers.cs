@@ -19,7 +19,7 @@ namespace RallaTo
     {
         static GameObject? prefabHolder;
         // vanilla ClonePrefab fails if gameObject is culled before being cloned
-        public static GameObject ClonePrefab(GameObject gameObject)
+        public static GameObject ClonePrefab(this GameObject gameObject)
         {
             // The holder is created once, survives scene loads and stays inactive, so clones
             // parented under it do not run Awake or Update while they sit there.
@@ -75,17 +75,17 @@ namespace RallaTo
             }
             return value;
         }
-        public static T ThrowIfOutOfBounds<T>(int index, string message, T[] array, int elementIndex) where T : class
+        public static T ThrowIfOutOfBounds<T>(this T[] array, int elementIndex, string message) where T : class
         {
-            // A null array, or an index at or past the end, throws ElementException carrying the
-            // caller's index.
+            // A null array, or an index at or past the end, throws ElementException carrying that
+            // element index.
             if (array == null || array.Length <= elementIndex)
             {
-                throw new ElementException(index, message);
+                throw new ElementException(elementIndex, message);
             }
             return array[elementIndex];
         }
-        public static T ThrowIfNull<T>(int index, string message, T value) where T : class
+        public static T ThrowIfNull<T>(this T value, string message, int index) where T : class
         {
             if (value is null)
             {
