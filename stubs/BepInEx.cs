@@ -46,7 +46,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -78,7 +77,7 @@ namespace BepInEx.Bootstrap
         {
             foreach (var type in assemblies.SelectMany(assembly => assembly.GetTypes()))
                 if (type.GetCustomAttribute<BepInPlugin>() is BepInPlugin metadata)
-                    PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Instance = (BaseUnityPlugin)manager.AddComponent(type) };
+                    PluginInfos[metadata.GUID] = new PluginInfo { Instance = (BaseUnityPlugin)manager.AddComponent(type) };
         }
     }
 }

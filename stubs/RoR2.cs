@@ -17,8 +17,7 @@ namespace RoR2
     public class ResourceAvailability
     {
         event Action onAvailable;
-
-        public bool available { get; private set; }
+        bool available;
 
         public void CallWhenAvailable(Action callback)
         {
@@ -145,7 +144,6 @@ namespace RoR2
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = Array.Empty<SkinDef>();
-        public int currentSkinIndex = -1;
         readonly List<GameObject> spawned = new List<GameObject>();
 
         public void ApplySkin(int skinIndex) =>
@@ -159,7 +157,6 @@ namespace RoR2
             foreach (var instance in spawned)
                 Destroy(instance);
             spawned.Clear();
-            currentSkinIndex = skinIndex;
             Apply(skins[skinIndex]);
         }
 

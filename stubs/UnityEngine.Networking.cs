@@ -15,8 +15,6 @@ namespace UnityEngine.Networking
         }
 
         public uint Value { get; }
-
-        public override string ToString() => Value.ToString();
     }
 
     public class NetworkIdentity : MonoBehaviour

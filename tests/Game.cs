@@ -88,7 +88,7 @@ namespace RallaTo.Tests
                 Time.AdvanceFrame(deltaTime);
         }
 
-        public static Renderer Renderer(Component model, string name) => model.transform.Find(name).GetComponent<SkinnedMeshRenderer>();
+        public static SkinnedMeshRenderer Renderer(Component model, string name) => model.transform.Find(name).GetComponent<SkinnedMeshRenderer>();
         public static Material Outfit(Component model) => Renderer(model, "mdlRailGunnerMetal").sharedMaterial;
     }
 

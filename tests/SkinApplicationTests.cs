@@ -12,7 +12,7 @@ namespace RallaTo.Tests
         static readonly string[] Renderers = { "mdlRailGunnerBase", "mdlRailGunnerMetal", "mdlRailgunBackpackMesh" };
         const string Chest = "RailGunnerArmature/ROOT/base/stomach/chest/";
 
-        static Transform[] Bones(Component model, string renderer) => ((SkinnedMeshRenderer)Game.Renderer(model, renderer)).bones;
+        static Transform[] Bones(Component model, string renderer) => Game.Renderer(model, renderer).bones;
 
         static string[] After(Transform[] bones, string bone, int count) =>
             bones.SkipWhile(b => b.name != bone).Skip(1).Take(count).Select(b => b.name).ToArray();
@@ -54,7 +54,7 @@ namespace RallaTo.Tests
             Game.Start();
             Game.OpenCatalog();
             var model = Game.Lobby(Game.User(true))[0];
-            var backpack = (SkinnedMeshRenderer)Game.Renderer(model, "mdlRailgunBackpackMesh");
+            var backpack = Game.Renderer(model, "mdlRailgunBackpackMesh");
             backpack.bones = backpack.bones.Where(bone => bone.name != "satchel1_end").ToArray();
             var count = backpack.bones.Length;
 
