@@ -30,14 +30,14 @@ namespace RallaTo
                 prefabHolder.SetActive(false);
             }
 
-            var newBalls = Object.Instantiate(gameObject, prefabHolder.transform);
+            var clone = Object.Instantiate(gameObject, prefabHolder.transform);
             // RemoveClone's Awake does not run while the copy sits under the inactive holder; it
             // runs when the stored copy is later instantiated into an active scene and trims that
             // instance's name.
-            newBalls.AddComponent<RemoveClone>();
+            clone.AddComponent<RemoveClone>();
             // Instantiate appends "(Clone)", so the name is reset to match the source.
-            newBalls.name = gameObject.name;
-            return newBalls;
+            clone.name = gameObject.name;
+            return clone;
         }
 
         // used for sweeping for changes to a vanilla object / prefab

@@ -324,9 +324,9 @@ namespace RallaTo
                                 // step. The list is therefore the prefab root followed by a single
                                 // chain of first children, backpack through gunEnd: 13 transforms
                                 // in all. Reordering the prefab hierarchy changes this list.
-                                var table = c.transform;
-                                c.newBones.Add(table);
-                                c.newBones.Add(table.GetChild(0, out var backpack));
+                                var prefabRoot = c.transform;
+                                c.newBones.Add(prefabRoot);
+                                c.newBones.Add(prefabRoot.GetChild(0, out var backpack));
                                 c.newBones.Add(backpack.GetChild(0, out var backpackEnd));
                                 c.newBones.Add(backpackEnd.GetChild(0, out var strap1));
                                 c.newBones.Add(strap1.GetChild(0, out var strap1End));
@@ -356,13 +356,13 @@ namespace RallaTo
                                 // children in the order 0, 2, 1, 3 rather than by index. Each
                                 // child's chain follows first children: scarf (2), BG (2),
                                 // headwear (9) and headpiece (9), for 23 transforms in total.
-                                var table = c.transform;
-                                c.newBones.Add(table);
-                                c.newBones.Add(table.GetChild(0, out var scarf1));
+                                var prefabRoot = c.transform;
+                                c.newBones.Add(prefabRoot);
+                                c.newBones.Add(prefabRoot.GetChild(0, out var scarf1));
                                 c.newBones.Add(scarf1.GetChild(0, out var scarfEnd));
-                                c.newBones.Add(table.GetChild(2, out var BG));
+                                c.newBones.Add(prefabRoot.GetChild(2, out var BG));
                                 c.newBones.Add(BG.GetChild(0, out var BG_end));
-                                c.newBones.Add(table.GetChild(1, out var headwear));
+                                c.newBones.Add(prefabRoot.GetChild(1, out var headwear));
                                 c.newBones.Add(headwear.GetChild(0, out var headwear1));
                                 c.newBones.Add(headwear1.GetChild(0, out var headwear1_end));
                                 c.newBones.Add(headwear1_end.GetChild(0, out var headwear2));
@@ -371,7 +371,7 @@ namespace RallaTo
                                 c.newBones.Add(headwear2_flap.GetChild(0, out var headwear2_flap_end));
                                 c.newBones.Add(headwear2_flap_end.GetChild(0, out var headwear3));
                                 c.newBones.Add(headwear3.GetChild(0, out var headwear3_end));
-                                c.newBones.Add(table.GetChild(3, out var headpiece));
+                                c.newBones.Add(prefabRoot.GetChild(3, out var headpiece));
                                 c.newBones.Add(headpiece.GetChild(0, out var headpiece_end));
                                 c.newBones.Add(headpiece_end.GetChild(0, out var headpiece_end_end));
                                 c.newBones.Add(headpiece_end_end.GetChild(0, out var visor));

@@ -95,10 +95,10 @@ namespace RallaTo
             else
             {
                 // In a stage the id names the character body, which carries the controller itself.
-                var body = RoR2.Util.FindNetworkObject(instanceId).AsValidOrNull()?.GetComponent<RaldetecColorController>();
-                if (body)
+                var controller = RoR2.Util.FindNetworkObject(instanceId).AsValidOrNull()?.GetComponent<RaldetecColorController>();
+                if (controller)
                 {
-                    body.SyncColorSettings((ColorMode)colorMode, color, rainbowPeriod, rainbowStopwatch, emissionPower);
+                    controller.SyncColorSettings((ColorMode)colorMode, color, rainbowPeriod, rainbowStopwatch, emissionPower);
                 }
             }
         }
