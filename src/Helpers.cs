@@ -115,7 +115,7 @@ namespace RallaTo
             var name = this.name;
             // Drops the last seven characters, the length of "(Clone)", so "Foo(Clone)" becomes
             // "Foo". A name shorter than seven characters makes the range invalid and throws.
-            var newName = this.name = name[0..(name.Length - 7 - 0)];
+            this.name = name[0..(name.Length - 7)];
         }
     }
 

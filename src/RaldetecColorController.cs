@@ -90,10 +90,10 @@ namespace RallaTo
 
                     // The keys are spread evenly over 0 to 1: with eight colors the step is 1/7,
                     // so key j sits at j/7 and the last key lands exactly on 1.
-                    float step = 1f / (float)(rainbowColors.Length - 1);
+                    float step = 1f / (rainbowColors.Length - 1);
                     for (int j = 0; j < rainbowColors.Length; j++)
                     {
-                        colorKeys[j] = new GradientColorKey(rainbowColors[j], step * (float)j);
+                        colorKeys[j] = new GradientColorKey(rainbowColors[j], step * j);
                     }
 
                     // One alpha key keeps the whole gradient fully opaque.
