@@ -15,7 +15,6 @@ namespace R2API.Networking
     public enum NetworkDestination : byte
     {
         Clients = 1,
-        Server = 2,
     }
 
     public static class NetworkingAPI
